@@ -101,7 +101,7 @@ namespace talmeTor.IGC
 
       static MessageProcessor()
          {
-            if (System.Environment.Version.Major<4 || (System.Environment.Version.Major==4 && System.Environment.Version.Minor<=0)) {
+            if (System.Environment.Version.Major<4 || (System.Environment.Version.Major==4 && System.Environment.Version.Minor<=0 && System.Environment.Version.Revision<17000)) {
                throw new System.Exception("The .NET runtime version "+ System.Environment.Version.ToString()+" is not supported. Please contact talmeTor for an updated version.");
             }
          }
